@@ -13,11 +13,13 @@ typedef uint16_t u16;
 typedef uint32_t u32;
 
 #define NO 512
+#define NP 128
 #define PORT Port *p = &pt[c]; if (!p->open) return 7;
 #define NODE PORT if (n < 1 || n > 127 || !p->ls[n]) return 9;
 
 typedef struct { u8 n, sb, len, d[64]; u16 ix; } Obj;
-typedef struct { u8 open, node, mode, ls[128], st[128]; } Port;
+typedef struct { u8 node, rt, tt, use, len, nw, d[8]; u16 id, no, et; u32 m[8]; } Pdo;
+typedef struct { u8 open, node, mode, ls[128], st[128]; u16 sy[128], em[128], cs[5], ct[5]; u32 cn[5]; Pdo p[NP]; } Port;
 
 static Port pt[256];
 static Obj od[NO];
@@ -36,6 +38,41 @@ static u16 put(u8 n, u16 ix, u8 sb, u8 len, const u8 *d)
     if (!o && !(o = obj(0, 0, 0))) return 16;
     o->n = n; o->ix = ix; o->sb = sb; o->len = len; memcpy(o->d, d, len);
     return 0;
+}
+
+static Pdo *pdo(u8 c, u16 id)
+{
+    for (int i = 0; i < NP; i++)
+        if (pt[c].p[i].node && pt[c].p[i].id == id) return &pt[c].p[i];
+    return 0;
+}
+
+static u16 inst(u8 c, u8 n, u16 id, u8 rt, u16 no, u8 tt, u16 et, u8 use, const u32 *m)
+{
+    NODE
+    Pdo *q = p->p;
+    if (use > 8) return 32;
+    if (pdo(c, id)) return 28;
+    while (q->node) if (++q == p->p + NP) return 16;
+    memset(q, 0, sizeof *q);
+    q->node = n; q->id = id; q->rt = rt; q->no = no; q->tt = tt; q->et = et; q->use = use;
+    memcpy(q->m, m, use * 4);
+    return 0;
+}
+
+/* A mapped PDO's bytes are its objects' values: w = 1 puts them into the dictionary, 0 takes them. */
+static void map(Pdo *q, int w)
+{
+    u8 k = 0, b;
+    for (int i = 0; i < q->use && k + (b = (q->m[i] & 0xFF) / 8) <= 8; i++, k += b)
+    {
+        u16 ix = q->m[i] >> 16;
+        u8 sb = q->m[i] >> 8;
+        Obj *o = obj(q->node, ix, sb);
+        if (w) put(q->node, ix, sb, b, q->d + k);
+        else { memset(q->d + k, 0, b); if (o) memcpy(q->d + k, o->d, o->len < b ? o->len : b); }
+    }
+    if (!w && q->use) q->len = k;
 }
 
 u16 I7565CPM_GetVersion(void) { return 0x0100; }
@@ -69,7 +106,13 @@ u16 I7565CPM_AddNode(u8 c, u8 n, u8 mode, u16 dt, u16 rt, u8 bm)
     if (n < 1 || n > 127 || n == p->node) return 9;
     if (p->ls[n]) return 10;
     p->ls[n] = 1;
-    p->st[n] = mode == 2 ? 0x7F : 0x05;
+    if (mode == 2) { p->st[n] = 0x7F; return 0; }
+    p->st[n] = 0x05; p->sy[n] = 0x80; p->em[n] = 0x80 + n;
+    for (u16 i = 0; i < 4; i++)
+    {
+        inst(c, n, 0x180 + 0x100 * i + n, 1, i + 1, 255, 0, 0, 0);
+        inst(c, n, 0x200 + 0x100 * i + n, 0, i + 1, 255, 0, 0, 0);
+    }
     return 0;
 }
 
@@ -103,7 +146,14 @@ u16 I7565CPM_GetNodeList(u8 c, u8 *l, u8 bm)
     return 0;
 }
 
-u16 I7565CPM_RemoveNode(u8 c, u8 n, u8 bm) { NODE p->ls[n] = 0; return 0; }
+u16 I7565CPM_RemoveNode(u8 c, u8 n, u8 bm)
+{
+    NODE
+    p->ls[n] = 0;
+    for (int i = 0; i < NP; i++)
+        if (p->p[i].node == n) p->p[i].node = 0;
+    return 0;
+}
 
 u16 I7565CPM_RemoveAndResetNode(u8 c, u8 n, u8 bm)
 {
@@ -153,3 +203,158 @@ u16 I7565CPM_SDOWriteData(u8 c, u8 n, u16 ix, u8 sb, u32 tl, u8 *td, u16 *rl, u8
 }
 
 u16 I7565CPM_SDOAbortTransmit(u8 c, u8 n, u16 ix, u8 sb, u32 d, u8 bm) { NODE return 0; }
+
+u16 I7565CPM_InstallPDO(u8 c, u8 n, u16 id, u8 rt, u16 no, u8 bm) { return inst(c, n, id, rt, no, 255, 0, 0, 0); }
+
+u16 I7565CPM_InstallPDO_List(u8 c, u8 n, u16 id, u8 rt, u16 no, u8 tt, u16 et, u8 use, u32 *m, u8 bm)
+{
+    return inst(c, n, id, rt, no, tt, et, use, m);
+}
+
+#define FIND(id) PORT Pdo *q = pdo(c, id); if (!q) return 27;
+
+u16 I7565CPM_DynamicPDO(u8 c, u8 n, u16 id, u8 rt, u8 e, u32 m, u8 bm)
+{
+    FIND(id)
+    if (q->node != n) return 27;
+    if (e < 1 || e > 8) return 32;
+    q->m[e - 1] = m;
+    if (q->use < e) q->use = e;
+    return 0;
+}
+
+u16 I7565CPM_RemovePDO(u8 c, u8 n, u16 id, u8 e, u8 bm)
+{
+    FIND(id)
+    if (q->node != n) return 27;
+    if (e > 8) return 32;
+    if (!e) q->node = 0;
+    else if (q->use >= e) q->use = e - 1;
+    return 0;
+}
+
+u16 I7565CPM_RemovePDO_List(u8 c, u8 n, u16 id, u8 e, u8 bm) { return I7565CPM_RemovePDO(c, n, id, e, bm); }
+
+u16 I7565CPM_ChangePDOID(u8 c, u16 old, u16 id, u8 bm)
+{
+    FIND(old)
+    if (pdo(c, id)) return 27;
+    q->id = id;
+    return 0;
+}
+
+u16 I7565CPM_PDOUseEntry(u8 c, u16 id, u8 e, u8 bm) { FIND(id) if (e > 8) return 32; q->use = e; return 0; }
+
+u16 I7565CPM_PDOTxType(u8 c, u16 id, u8 tt, u8 bm) { FIND(id) q->tt = tt; return 0; }
+
+u16 I7565CPM_PDOEventTimer(u8 c, u16 id, u16 et, u8 bm) { FIND(id) q->et = et; return 0; }
+
+u16 I7565CPM_GetPDOMapInfo(u8 c, u16 id, u16 *no, u8 *rt, u8 *tt, u16 *et, u8 *use, u32 *m, u8 bm)
+{
+    FIND(id)
+    *no = q->no; *rt = q->rt; *tt = q->tt; *et = q->et; *use = q->use;
+    memcpy(m, q->m, q->use * 4);
+    return 0;
+}
+
+static u16 ids(u8 c, u8 n, u8 rt, u8 *cnt, u16 *l)
+{
+    NODE
+    *cnt = 0;
+    for (int i = 0; i < NP; i++)
+        if (p->p[i].node == n && p->p[i].rt == rt) l[(*cnt)++] = p->p[i].id;
+    return 0;
+}
+
+u16 I7565CPM_GetRxPDOID(u8 c, u8 n, u8 *cnt, u16 *l, u8 bm) { return ids(c, n, 0, cnt, l); }
+
+u16 I7565CPM_GetTxPDOID(u8 c, u8 n, u8 *cnt, u16 *l, u8 bm) { return ids(c, n, 1, cnt, l); }
+
+u16 I7565CPM_PDOWrite(u8 c, u16 id, u8 off, u8 len, u8 *d, u8 bm)
+{
+    FIND(id)
+    if (q->rt) return 27;
+    if (off + len > 8) return 26;
+    memcpy(q->d + off, d, len);
+    if (q->len < off + len) q->len = off + len;
+    map(q, 1);
+    return 0;
+}
+
+u16 I7565CPM_PDOWrite_Fast(u8 c, u16 id, u8 off, u8 len, u8 *d) { return I7565CPM_PDOWrite(c, id, off, len, d, 0); }
+
+static u16 rem(u8 c, u16 id, u8 nw)
+{
+    FIND(id)
+    if (!q->rt) return 27;
+    map(q, 0);
+    q->nw |= nw;
+    return 0;
+}
+
+u16 I7565CPM_PDORemote(u8 c, u16 id, u8 *len, u8 *d, u8 bm)
+{
+    u16 r = rem(c, id, 0);
+    Pdo *q = pdo(c, id);
+    if (!r) { *len = q->len; memcpy(d, q->d, 8); }
+    return r;
+}
+
+u16 I7565CPM_PDORemote_Fast(u8 c, u16 id) { return rem(c, id, 1); }
+
+u16 I7565CPM_SetPDORemotePolling(u8 c, u8 cnt, u16 *id, u16 t, u8 bm)
+{
+    PORT
+    for (int i = 0; i < cnt; i++)
+        if (!pdo(c, id[i])) return 27;
+    for (int i = 0; i < cnt; i++) rem(c, id[i], 1);
+    return 0;
+}
+
+u16 I7565CPM_GetPDOLastData(u8 c, u16 id, u8 *nw, u8 *len, u8 *d, u8 bm)
+{
+    FIND(id)
+    *nw = q->nw; *len = q->len; memcpy(d, q->d, 8);
+    q->nw = 0;
+    return 0;
+}
+
+u16 I7565CPM_GetMultiPDOData(u8 c, u8 cnt, u16 *id, u8 *nw, u8 *len, u8 *d, u8 bm)
+{
+    u16 r = 0;
+    for (int i = 0; !r && i < cnt; i++) r = I7565CPM_GetPDOLastData(c, id[i], nw + i, len + i, d + 8 * i, bm);
+    return r;
+}
+
+static u16 cob(u8 c, u8 n, u16 id, int e)
+{
+    NODE
+    if (id > 0x7FF) return 33;
+    (e ? p->em : p->sy)[n] = id;
+    return 0;
+}
+
+u16 I7565CPM_ChangeSYNCID(u8 c, u8 n, u16 id, u8 bm) { return cob(c, n, id, 0); }
+
+u16 I7565CPM_SetSYNC_List(u8 c, u8 n, u16 id, u8 bm) { return cob(c, n, id, 0); }
+
+u16 I7565CPM_GetSYNCID(u8 c, u8 n, u16 *id, u8 bm) { NODE *id = p->sy[n]; return 0; }
+
+u16 I7565CPM_SendSYNCMsg(u8 c, u16 id, u16 t, u32 times, u8 bm)
+{
+    PORT
+    int i = 0;
+    while (i < 5 && p->ct[i] && p->cs[i] != id) i++;
+    if (t && i == 5) return 34;
+    if (t) { p->cs[i] = id; p->ct[i] = t; p->cn[i] = times; }
+    for (Pdo *q = p->p; q < p->p + NP; q++)
+        if (q->node && q->rt && q->tt <= 240 && p->st[q->node] == 0x05 && p->sy[q->node] == id) { map(q, 0); q->nw = 1; }
+    return 0;
+}
+
+u16 I7565CPM_GetCyclicSYNCInfo(u8 c, u16 *id, u16 *t, u32 *times, u8 bm)
+{
+    PORT
+    memcpy(id, p->cs, sizeof p->cs); memcpy(t, p->ct, sizeof p->ct); memcpy(times, p->cn, sizeof p->cn);
+    return 0;
+}
