@@ -1,9 +1,7 @@
-/* Stand-in for ICP DAS's I7565CPM.dll, the I-7565-CPM USB/CANopen master module and its CAN bus, so
-   that I7565CPM_Net runs where none of them exists. Plain and synchronous, all in memory; built with gcc
-   into libI7565CPM.dll.so. Each COM port opened by InitMaster is one module; all open ports share one bus,
-   where every node id not in a port's own list answers as a simulated slave with its own dictionary.
-   Conventions: Mode 1 = master, 0 = slave; RxTx 0 = RxPDO, 1 = TxPDO; NodeList is 16 bytes, bit n%8 of
-   byte n/8 for node n; NMT states 0x05 operational, 0x04 stopped, 0x7F pre-operational. */
+/* Stand-in for ICP DAS's I7565CPM.dll, the I-7565-CPM module and the CAN bus: synchronous, in memory.
+   Each port opened by InitMaster is a module; all open ports share one bus, where each node id answers
+   as a simulated slave with an object dictionary. Mode 1 master, 0 slave; RxTx 0 RxPDO, 1 TxPDO; NodeList
+   bit n%8 of byte n/8 for node n; NMT states 0x05 operational, 0x04 stopped, 0x7F pre-operational. */
 #include <stdint.h>
 #include <stdio.h>
 #include <string.h>
@@ -19,7 +17,18 @@ typedef uint32_t u32;
 
 typedef struct { u8 n, sb, len, d[64]; u16 ix; } Obj;
 typedef struct { u8 node, rt, tt, use, len, nw, d[8]; u16 id, no, et; u32 m[8]; } Pdo;
-typedef struct { u8 open, node, mode, ls[128], st[128]; u16 sy[128], em[128], cs[5], ct[5]; u32 cn[5]; Pdo p[NP]; } Port;
+typedef struct { u8 on, node, sb, len, d[8]; u16 id; } Ev;
+typedef struct
+{
+    u8 open, node, mode, ls[128], st[128], emd[128][8], emn[128], ans, al, ad[256];
+    u16 sy[128], em[128], cs[5], ct[5];
+    u32 cn[5];
+    Pdo p[NP];
+    Ev ev[7];
+    void (*isr[7])(void);
+} Port;
+
+enum { BootUp, EMCY, NMTErr, ReadSDO, WriteSDO, RxPDO, RemotePDO };
 
 static Port pt[256];
 static Obj od[NO];
@@ -38,6 +47,31 @@ static u16 put(u8 n, u16 ix, u8 sb, u8 len, const u8 *d)
     if (!o && !(o = obj(0, 0, 0))) return 16;
     o->n = n; o->ix = ix; o->sb = sb; o->len = len; memcpy(o->d, d, len);
     return 0;
+}
+
+/* An event replaces the port's pending one of its kind and calls its ISR. */
+static void ev(u8 c, int k, u8 n, u16 id, u8 sb, u8 len, const u8 *d)
+{
+    Ev *e = &pt[c].ev[k];
+    e->on = 1; e->node = n; e->id = id; e->sb = sb; e->len = len;
+    if (d) memcpy(e->d, d, len);
+    if (pt[c].isr[k]) pt[c].isr[k]();
+}
+
+/* A slave-mode port answers for its own node through an event; -1: no such port. */
+static int ask(u8 c, u8 n, int k, u16 id, u8 sb, u8 len, const u8 *d, u8 *rd, u8 *rl)
+{
+    for (int s = 0; s < 256; s++)
+        if (s != c && pt[s].open && !pt[s].mode && pt[s].node == n)
+        {
+            pt[s].ans = 0;
+            ev(s, k, 0, id, sb, len, d);
+            if (!pt[s].ans) return 35;
+            *rl = pt[s].al;
+            memcpy(rd, pt[s].ad, *rl);
+            return pt[s].ans == 1 ? 0 : 25;
+        }
+    return -1;
 }
 
 static Pdo *pdo(u8 c, u16 id)
@@ -60,7 +94,7 @@ static u16 inst(u8 c, u8 n, u16 id, u8 rt, u16 no, u8 tt, u16 et, u8 use, const 
     return 0;
 }
 
-/* A mapped PDO's bytes are its objects' values: w = 1 puts them into the dictionary, 0 takes them. */
+/* A mapped PDO's bytes are its objects' values: w = 1 stores them, 0 reads them. */
 static void map(Pdo *q, int w)
 {
     u8 k = 0, b;
@@ -94,7 +128,13 @@ u16 I7565CPM_InitMaster(u8 c, u8 n, u8 baud, u8 bm)
 
 u16 I7565CPM_ShutdownMaster(u8 c) { PORT memset(p, 0, sizeof *p); return 0; }
 
-u16 I7565CPM_MasterSendBootupMsg(u8 c, u8 bm) { PORT return 0; }
+u16 I7565CPM_MasterSendBootupMsg(u8 c, u8 bm)
+{
+    PORT
+    for (int i = 0; i < 256; i++)
+        if (i != c && pt[i].open && pt[i].mode && pt[i].ls[p->node]) ev(i, BootUp, p->node, 0, 0, 0, 0);
+    return 0;
+}
 
 u16 I7565CPM_SetMasterMode(u8 c, u8 m, u8 bm) { PORT p->mode = m; return 0; }
 
@@ -113,6 +153,7 @@ u16 I7565CPM_AddNode(u8 c, u8 n, u8 mode, u16 dt, u16 rt, u8 bm)
         inst(c, n, 0x180 + 0x100 * i + n, 1, i + 1, 255, 0, 0, 0);
         inst(c, n, 0x200 + 0x100 * i + n, 0, i + 1, 255, 0, 0, 0);
     }
+    if (mode == 3) ev(c, BootUp, n, 0, 0, 0, 0);
     return 0;
 }
 
@@ -127,24 +168,19 @@ u16 I7565CPM_EDS_Load(u8 c, u8 n, const char *f, u16 dt, u16 rt, u8 bm)
     return ok ? I7565CPM_AddNode(c, n, 1, dt, rt, bm) : 51;
 }
 
-u16 I7565CPM_ScanNode(u8 c, u8 s, u8 e, u8 *l, u8 bm)
+static u16 nodes(u8 c, int s, int e, u8 *l, int scan)
 {
     PORT
     if (s < 1 || e > 127 || s > e) return 9;
     memset(l, 0, 16);
     for (int n = s; n <= e; n++)
-        if (n != p->node) l[n / 8] |= 1 << n % 8;
+        if (scan ? n != p->node : p->ls[n]) l[n / 8] |= 1 << n % 8;
     return 0;
 }
 
-u16 I7565CPM_GetNodeList(u8 c, u8 *l, u8 bm)
-{
-    PORT
-    memset(l, 0, 16);
-    for (int n = 1; n < 128; n++)
-        if (p->ls[n]) l[n / 8] |= 1 << n % 8;
-    return 0;
-}
+u16 I7565CPM_ScanNode(u8 c, u8 s, u8 e, u8 *l, u8 bm) { return nodes(c, s, e, l, 1); }
+
+u16 I7565CPM_GetNodeList(u8 c, u8 *l, u8 bm) { return nodes(c, 1, 127, l, 0); }
 
 u16 I7565CPM_RemoveNode(u8 c, u8 n, u8 bm)
 {
@@ -168,7 +204,7 @@ u16 I7565CPM_NMTChangeState(u8 c, u8 n, u8 s, u8 bm)
     NODE
     if (s == 1) p->st[n] = 0x05;
     else if (s == 2) p->st[n] = 0x04;
-    else if (s >= 0x80 && s <= 0x82) p->st[n] = 0x7F;
+    else if (s >= 0x80 && s <= 0x82) { p->st[n] = 0x7F; if (s > 0x80) ev(c, BootUp, n, 0, 0, 0, 0); }
     else return 18;
     return 0;
 }
@@ -177,12 +213,20 @@ u16 I7565CPM_NMTGetState(u8 c, u8 n, u8 *s, u8 bm) { NODE *s = p->st[n]; return 
 
 u16 I7565CPM_NMTGuarding(u8 c, u8 n, u16 gt, u8 lt, u8 bm) { NODE return 0; }
 
-u16 I7565CPM_NMTHeartbeat(u8 c, u8 n, u16 pr, u16 cs, u8 bm) { NODE return 0; }
+u16 I7565CPM_NMTHeartbeat(u8 c, u8 n, u16 pr, u16 cs, u8 bm)
+{
+    NODE
+    if (cs && cs < pr) ev(c, NMTErr, n, 0, 2, 0, 0);
+    return 0;
+}
 
 static u16 rdf(u8 c, u8 n, u16 ix, u8 sb, u32 st, u32 len, u32 *rl, u8 *rd)
 {
-    static const u8 ab[4] = { 0x00, 0x00, 0x02, 0x06 };
+    static const u8 ab[4] = { 0, 0, 2, 6 };
     NODE
+    u8 l = 0;
+    int r = ask(c, n, ReadSDO, ix, sb, 0, 0, rd, &l);
+    if (r >= 0) { *rl = l; return r; }
     Obj *o = obj(n, ix, sb);
     if (!o) { *rl = 4; memcpy(rd, ab, 4); return 25; }
     *rl = st >= o->len ? 0 : o->len - st < len ? o->len - st : len;
@@ -198,25 +242,23 @@ u16 I7565CPM_SDOWriteData(u8 c, u8 n, u16 ix, u8 sb, u32 tl, u8 *td, u16 *rl, u8
 {
     NODE
     if (!tl || tl > 64) return 36;
-    *rl = 0;
-    return put(n, ix, sb, tl, td);
+    u8 l = 0;
+    int r = ask(c, n, WriteSDO, ix, sb, tl > 8 ? 8 : tl, td, rd, &l);
+    *rl = l;
+    return r >= 0 ? r : put(n, ix, sb, tl, td);
 }
 
 u16 I7565CPM_SDOAbortTransmit(u8 c, u8 n, u16 ix, u8 sb, u32 d, u8 bm) { NODE return 0; }
 
 u16 I7565CPM_InstallPDO(u8 c, u8 n, u16 id, u8 rt, u16 no, u8 bm) { return inst(c, n, id, rt, no, 255, 0, 0, 0); }
 
-u16 I7565CPM_InstallPDO_List(u8 c, u8 n, u16 id, u8 rt, u16 no, u8 tt, u16 et, u8 use, u32 *m, u8 bm)
-{
-    return inst(c, n, id, rt, no, tt, et, use, m);
-}
+u16 I7565CPM_InstallPDO_List(u8 c, u8 n, u16 id, u8 rt, u16 no, u8 tt, u16 et, u8 use, u32 *m, u8 bm) { return inst(c, n, id, rt, no, tt, et, use, m); }
 
 #define FIND(id) PORT Pdo *q = pdo(c, id); if (!q) return 27;
 
 u16 I7565CPM_DynamicPDO(u8 c, u8 n, u16 id, u8 rt, u8 e, u32 m, u8 bm)
 {
     FIND(id)
-    if (q->node != n) return 27;
     if (e < 1 || e > 8) return 32;
     q->m[e - 1] = m;
     if (q->use < e) q->use = e;
@@ -226,7 +268,6 @@ u16 I7565CPM_DynamicPDO(u8 c, u8 n, u16 id, u8 rt, u8 e, u32 m, u8 bm)
 u16 I7565CPM_RemovePDO(u8 c, u8 n, u16 id, u8 e, u8 bm)
 {
     FIND(id)
-    if (q->node != n) return 27;
     if (e > 8) return 32;
     if (!e) q->node = 0;
     else if (q->use >= e) q->use = e - 1;
@@ -278,36 +319,43 @@ u16 I7565CPM_PDOWrite(u8 c, u16 id, u8 off, u8 len, u8 *d, u8 bm)
     memcpy(q->d + off, d, len);
     if (q->len < off + len) q->len = off + len;
     map(q, 1);
+    for (int i = 0; i < 256; i++)
+    {
+        Port *o = &pt[i];
+        Pdo *t = pdo(i, id);
+        if (i == c || !o->open) continue;
+        if (!o->mode) { ev(i, RxPDO, 0, id, 0, q->len, q->d); continue; }
+        if (t && t->rt) { memcpy(t->d, q->d, 8); t->len = q->len; t->nw = 1; }
+        for (int n = 1; n < 128; n++)
+            if (o->ls[n] && o->em[n] == id) { memcpy(o->emd[n], q->d, 8); o->emn[n] = 1; ev(i, EMCY, n, 0, 0, 8, q->d); }
+    }
     return 0;
 }
 
 u16 I7565CPM_PDOWrite_Fast(u8 c, u16 id, u8 off, u8 len, u8 *d) { return I7565CPM_PDOWrite(c, id, off, len, d, 0); }
 
-static u16 rem(u8 c, u16 id, u8 nw)
+static u16 rem(u8 c, u16 id, u8 *len, u8 *d)
 {
     FIND(id)
     if (!q->rt) return 27;
-    map(q, 0);
-    q->nw |= nw;
+    int r = ask(c, q->node, RemotePDO, id, 0, 0, 0, q->d, &q->len);
+    if (r > 0) return r;
+    if (r < 0) map(q, 0);
+    if (d) { *len = q->len; memcpy(d, q->d, 8); }
+    else q->nw = 1;
     return 0;
 }
 
-u16 I7565CPM_PDORemote(u8 c, u16 id, u8 *len, u8 *d, u8 bm)
-{
-    u16 r = rem(c, id, 0);
-    Pdo *q = pdo(c, id);
-    if (!r) { *len = q->len; memcpy(d, q->d, 8); }
-    return r;
-}
+u16 I7565CPM_PDORemote(u8 c, u16 id, u8 *len, u8 *d, u8 bm) { return rem(c, id, len, d); }
 
-u16 I7565CPM_PDORemote_Fast(u8 c, u16 id) { return rem(c, id, 1); }
+u16 I7565CPM_PDORemote_Fast(u8 c, u16 id) { return rem(c, id, 0, 0); }
 
 u16 I7565CPM_SetPDORemotePolling(u8 c, u8 cnt, u16 *id, u16 t, u8 bm)
 {
     PORT
     for (int i = 0; i < cnt; i++)
         if (!pdo(c, id[i])) return 27;
-    for (int i = 0; i < cnt; i++) rem(c, id[i], 1);
+    for (int i = 0; i < cnt; i++) rem(c, id[i], 0, 0);
     return 0;
 }
 
@@ -340,6 +388,20 @@ u16 I7565CPM_SetSYNC_List(u8 c, u8 n, u16 id, u8 bm) { return cob(c, n, id, 0); 
 
 u16 I7565CPM_GetSYNCID(u8 c, u8 n, u16 *id, u8 bm) { NODE *id = p->sy[n]; return 0; }
 
+u16 I7565CPM_ChangeEMCYID(u8 c, u8 n, u16 id, u8 bm) { return cob(c, n, id, 1); }
+
+u16 I7565CPM_SetEMCY_List(u8 c, u8 n, u16 id, u8 bm) { return cob(c, n, id, 1); }
+
+u16 I7565CPM_GetEMCYID(u8 c, u8 n, u16 *id, u8 bm) { NODE *id = p->em[n]; return 0; }
+
+u16 I7565CPM_ReadLastEMCY(u8 c, u8 n, u8 *nw, u8 *d, u8 bm)
+{
+    NODE
+    *nw = p->emn[n]; memcpy(d, p->emd[n], 8);
+    p->emn[n] = 0;
+    return 0;
+}
+
 u16 I7565CPM_SendSYNCMsg(u8 c, u16 id, u16 t, u32 times, u8 bm)
 {
     PORT
@@ -358,3 +420,43 @@ u16 I7565CPM_GetCyclicSYNCInfo(u8 c, u16 *id, u16 *t, u32 *times, u8 bm)
     memcpy(id, p->cs, sizeof p->cs); memcpy(t, p->ct, sizeof p->ct); memcpy(times, p->cn, sizeof p->cn);
     return 0;
 }
+
+static u16 isr(u8 c, int k, void (*f)(void)) { PORT p->isr[k] = f; return 0; }
+
+#define ISR(k) \
+    u16 I7565CPM_Install##k##ISR(u8 c, void (*f)(void)) { return isr(c, k, f); } \
+    u16 I7565CPM_Remove##k##ISR(u8 c) { return isr(c, k, 0); }
+
+ISR(BootUp) ISR(EMCY) ISR(NMTErr) ISR(ReadSDO) ISR(WriteSDO) ISR(RxPDO) ISR(RemotePDO)
+
+static Ev *take(int k, u8 *c)
+{
+    for (int i = 0; i < 256; i++)
+        if (pt[i].ev[k].on) { pt[i].ev[k].on = 0; *c = i; return &pt[i].ev[k]; }
+    return 0;
+}
+
+#define TAKE(k) Ev *e = take(k, c); if (!e) return 15;
+
+u16 I7565CPM_GetBootUpNodeAfterAdd(u8 *c, u8 *n) { TAKE(BootUp) *n = e->node; return 0; }
+
+u16 I7565CPM_GetEMCYData(u8 *c, u8 *n, u8 *d) { TAKE(EMCY) *n = e->node; memcpy(d, e->d, 8); return 0; }
+
+u16 I7565CPM_GetNMTError(u8 *c, u8 *n, u8 *m) { TAKE(NMTErr) *n = e->node; *m = e->sb; return 0; }
+
+u16 I7565CPM_GetMasterReadSDOEvent(u8 *c, u16 *ix, u8 *sb) { TAKE(ReadSDO) *ix = e->id; *sb = e->sb; return 0; }
+
+u16 I7565CPM_GetMasterWriteSDOEvent(u8 *c, u16 *ix, u8 *sb, u8 *len, u8 *d)
+{
+    TAKE(WriteSDO) *ix = e->id; *sb = e->sb; *len = e->len; memcpy(d, e->d, e->len); return 0;
+}
+
+u16 I7565CPM_GetMasterRemotePDOEvent(u8 *c, u16 *id) { TAKE(RemotePDO) *id = e->id; return 0; }
+
+u16 I7565CPM_GetMasterRxPDOEvent(u8 *c, u16 *id, u8 *len, u8 *d) { TAKE(RxPDO) *id = e->id; *len = e->len; memcpy(d, e->d, e->len); return 0; }
+
+static u16 answer(u8 c, u8 a, u8 len, u8 *d) { PORT p->ans = a; p->al = len; memcpy(p->ad, d, len); return 0; }
+
+u16 I7565CPM_ResponseMasterSDO(u8 c, u8 t, u16 ix, u8 sb, u8 len, u8 *d) { return answer(c, t ? 2 : 1, len, d); }
+
+u16 I7565CPM_ResponseMasterPDO(u8 c, u16 id, u8 len, u8 *d) { return len > 8 ? 26 : answer(c, 1, len, d); }
