@@ -352,11 +352,9 @@ u16 I7565CPM_PDORemote_Fast(u8 c, u16 id) { return rem(c, id, 0, 0); }
 
 u16 I7565CPM_SetPDORemotePolling(u8 c, u8 cnt, u16 *id, u16 t, u8 bm)
 {
-    PORT
-    for (int i = 0; i < cnt; i++)
-        if (!pdo(c, id[i])) return 27;
-    for (int i = 0; i < cnt; i++) rem(c, id[i], 0, 0);
-    return 0;
+    u16 r = 0;
+    for (int i = 0; !r && i < cnt; i++) r = rem(c, id[i], 0, 0);
+    return r;
 }
 
 u16 I7565CPM_GetPDOLastData(u8 c, u16 id, u8 *nw, u8 *len, u8 *d, u8 bm)
