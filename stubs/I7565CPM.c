@@ -102,7 +102,7 @@ static void map(Pdo *q, int w)
     {
         u16 ix = q->m[i] >> 16;
         u8 sb = q->m[i] >> 8;
-        Obj *o = obj(q->node, ix, sb);
+        Obj *o = w ? 0 : obj(q->node, ix, sb);
         if (w) put(q->node, ix, sb, b, q->d + k);
         else { memset(q->d + k, 0, b); if (o) memcpy(q->d + k, o->d, o->len < b ? o->len : b); }
     }
@@ -322,9 +322,9 @@ u16 I7565CPM_PDOWrite(u8 c, u16 id, u8 off, u8 len, u8 *d, u8 bm)
     for (int i = 0; i < 256; i++)
     {
         Port *o = &pt[i];
-        Pdo *t = pdo(i, id);
         if (i == c || !o->open) continue;
         if (!o->mode) { ev(i, RxPDO, 0, id, 0, q->len, q->d); continue; }
+        Pdo *t = pdo(i, id);
         if (t && t->rt) { memcpy(t->d, q->d, 8); t->len = q->len; t->nw = 1; }
         for (int n = 1; n < 128; n++)
             if (o->ls[n] && o->em[n] == id) { memcpy(o->emd[n], q->d, 8); o->emn[n] = 1; ev(i, EMCY, n, 0, 0, 8, q->d); }
