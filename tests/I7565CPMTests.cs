@@ -18,7 +18,7 @@ public class I7565CPMTests : IDisposable
 
     static void Ok(ushort rc)
     {
-        Assert.Equal(0, rc);
+        Assert.Equal(_00_CPM_NoError, rc);
     }
 
     static void Open(byte port, params byte[] nodes)
